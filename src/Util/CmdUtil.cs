@@ -1,0 +1,121 @@
+namespace RallaRia.Core.Util
+{
+	using System;
+	using System.Diagnostics;
+	using System.IO;
+	using System.Threading;
+
+	public static class CmdUtil
+	{
+		public static void RunCmd(string cmd)
+		{
+			RunCmd(cmd, "");
+		}
+
+
+		public static void RunCmd(string cmd, TextWriter errorWriter, TextWriter outputWriter)
+		{
+			RunCmd(cmd, "", errorWriter, outputWriter);
+		}
+
+		public static void RunCmd(string cmd, string args)
+		{
+			RunCmd(cmd, args, null, null);
+		}
+
+		/// <summary>
+		/// Only streams with a non-null writer are redirected; the others go to the parent's
+		/// console. Throws ApplicationException on any nonzero exit code.
+		/// </summary>
+		public static void RunCmd(string cmd, string args,
+									TextWriter errorWriter,
+									TextWriter outputWriter
+		                         )
+		{
+			var process = new Process();
+			process.EnableRaisingEvents = false;
+			process.StartInfo.FileName = cmd;
+			process.StartInfo.Arguments = args;
+			process.StartInfo.UseShellExecute = false;
+			process.StartInfo.CreateNoWindow = true;
+
+			process.StartInfo.RedirectStandardError = (errorWriter != null);
+			process.StartInfo.RedirectStandardOutput = (outputWriter != null);
+
+			process.Start();
+
+			ReaderWriter errReaderWriter = null;
+			ReaderWriter outReaderWriter = null;
+
+			if (errorWriter != null)
+			{
+				errReaderWriter = new ReaderWriter(process.StandardError, errorWriter);
+				ThreadPool.QueueUserWorkItem(ReadAndWriteOutput, errReaderWriter);
+			}
+
+			if (outputWriter != null)
+			{
+				outReaderWriter = new ReaderWriter(process.StandardOutput, outputWriter);
+				ThreadPool.QueueUserWorkItem(ReadAndWriteOutput, outReaderWriter);
+			}
+
+			// After the exit wait the readers are only flagged to stop; lines they have not read
+			// by then may never reach the writers.
+			process.WaitForExit();
+
+			if (errReaderWriter != null)
+			{
+				errReaderWriter.Stopped = true;
+			}
+
+			if (outReaderWriter != null)
+			{
+				outReaderWriter.Stopped = true;
+			}
+
+			if (0 != process.ExitCode)
+				throw new ApplicationException(
+					$"{cmd} failed (exit code = {process.ExitCode:d}).");
+		}
+
+		/// <summary>
+		/// Runs on a pool thread and copies one line per iteration, pausing 5 ms between reads.
+		/// ReadLine blocks until a line or end of stream arrives.
+		/// </summary>
+		private static void ReadAndWriteOutput(object state)
+		{
+			var rw = (ReaderWriter)state;
+
+			while (!rw.Stopped)
+			{
+				string line = rw.Reader.ReadLine();
+				if (line != null)
+					rw.Writer.WriteLine(line);
+
+				Thread.Sleep(5);
+			}
+		}
+
+		private class ReaderWriter
+		{
+			private readonly TextReader _r;
+			private readonly TextWriter _w;
+
+			public ReaderWriter(TextReader r, TextWriter w)
+			{
+				Stopped = false;
+				_r = r;
+				_w = w;
+			}
+
+			public TextReader Reader => _r;
+
+			public TextWriter Writer => _w;
+
+		    /// <summary>
+		    /// Set from the calling thread and read from the pool thread without synchronization.
+		    /// </summary>
+		    public bool Stopped { get; set; }
+		}
+	}
+}
