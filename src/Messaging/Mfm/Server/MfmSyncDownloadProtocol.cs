@@ -1,6 +1,7 @@
 namespace RallaRia.Core.Messaging.Mfm.Server
 {
     using System;
+    using Messages;
     using States;
     using Util;
 

@@ -1,0 +1,8 @@
+namespace RallaRia.Core.Messaging.Mfm.Server.States
+{
+    public enum SyncOperationType
+    {
+        Upload,
+        Download
+    }
+}
