@@ -59,18 +59,18 @@ namespace RallaRia.Core.Util
 				ThreadPool.QueueUserWorkItem(ReadAndWriteOutput, outReaderWriter);
 			}
 
-			// After the exit wait the readers are only flagged to stop; lines they have not read
-			// by then may never reach the writers.
+			// After the exit wait for the readers to reach the end of their streams, so that
+			// every line has reached its writer.
 			process.WaitForExit();
 
 			if (errReaderWriter != null)
 			{
-				errReaderWriter.Stopped = true;
+				errReaderWriter.Finished.WaitOne();
 			}
 
 			if (outReaderWriter != null)
 			{
-				outReaderWriter.Stopped = true;
+				outReaderWriter.Finished.WaitOne();
 			}
 
 			if (0 != process.ExitCode)
@@ -79,21 +79,18 @@ namespace RallaRia.Core.Util
 		}
 
 		/// <summary>
-		/// Runs on a pool thread and copies one line per iteration, pausing 5 ms between reads.
-		/// ReadLine blocks until a line or end of stream arrives.
+		/// Runs on a pool thread and copies one line per iteration until the end of the stream,
+		/// then sets Finished. ReadLine blocks until a line or end of stream arrives.
 		/// </summary>
 		private static void ReadAndWriteOutput(object state)
 		{
 			var rw = (ReaderWriter)state;
 
-			while (!rw.Stopped)
-			{
-				string line = rw.Reader.ReadLine();
-				if (line != null)
-					rw.Writer.WriteLine(line);
+			string line;
+			while ((line = rw.Reader.ReadLine()) != null)
+				rw.Writer.WriteLine(line);
 
-				Thread.Sleep(5);
-			}
+			rw.Finished.Set();
 		}
 
 		private class ReaderWriter
@@ -103,7 +100,6 @@ namespace RallaRia.Core.Util
 
 			public ReaderWriter(TextReader r, TextWriter w)
 			{
-				Stopped = false;
 				_r = r;
 				_w = w;
 			}
@@ -113,9 +109,9 @@ namespace RallaRia.Core.Util
 			public TextWriter Writer => _w;
 
 		    /// <summary>
-		    /// Set from the calling thread and read from the pool thread without synchronization.
+		    /// Set by the pool thread once every line of the stream has reached the writer.
 		    /// </summary>
-		    public bool Stopped { get; set; }
+		    public ManualResetEvent Finished { get; } = new ManualResetEvent(false);
 		}
 	}
 }
