@@ -89,6 +89,12 @@ namespace RallaRia.Core.Messaging.Tcp
         /// </summary>
         public Message Receive(int startTimeout, int receiveTimeout)
         {
+            // Both events are cleared before the queue is looked at, so a signal left from an
+            // earlier message does not end the wait early and a message framed after the look
+            // still ends it.
+            _startEvent.Reset();
+            _receiveEvent.Reset();
+
             Message message = RetrieveMessage();
             if (message != null)
             {
@@ -103,11 +109,6 @@ namespace RallaRia.Core.Messaging.Tcp
         /// </summary>
         private Message ReceiveMessage(int startTimeout, int receiveTimeout)
         {
-            // Both events are cleared first so a signal left from an earlier message does not end
-            // this wait early.
-            _startEvent.Reset();
-            _receiveEvent.Reset();
-
             int timeout = startTimeout;
             while (true)
             {
