@@ -815,8 +815,8 @@ namespace RallaRia.Core.IO
             {
                 get
                 {
-                    // Read on first access and cached until MoveNext advances; this is null before
-                    // the first MoveNext.
+                    // Read on first access and cached until MoveNext or MoveToBookMark moves; this
+                    // is null before the first MoveNext.
                     if (_currData == null && _readOffset != 0)
                     {
                         _currData = _file.ReadBytes(_readOffset);
@@ -847,6 +847,7 @@ namespace RallaRia.Core.IO
 
                 Index = bookMark;
                 _readOffset = _bookMarkMap[bookMark];
+                _currData = null;
                 // Seeks the stream that is shared with the file and with every other iterator on
                 // it.
                 _file._stream.Seek(_readOffset - _file._stream.Position, SeekOrigin.Current);
