@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using RallaRia.Core.Util;
 
 namespace RallaRia.Core.Network
@@ -111,7 +112,15 @@ namespace RallaRia.Core.Network
 
         public SocketInformation DuplicateAndClose(int targetProcessId)
         {
-            return Socket.DuplicateAndClose(targetProcessId);
+            // Mono hands the same descriptor to the duplicate and drops the old handle without
+            // closing it; its finalizer would later close the descriptor under the duplicate.
+            object handle = typeof(Socket).GetProperty("SafeHandle", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)?.GetValue(Socket);
+            SocketInformation socketInfo = Socket.DuplicateAndClose(targetProcessId);
+            if (handle != null)
+            {
+                GC.SuppressFinalize(handle);
+            }
+            return socketInfo;
         }
 
         protected void LogBytes(string action, System.Collections.Generic.ICollection<byte> buffer, int count)

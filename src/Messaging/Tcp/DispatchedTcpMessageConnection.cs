@@ -21,6 +21,7 @@ namespace RallaRia.Core.Messaging.Tcp
         public DispatchedTcpMessageConnection(Socket socket, MessageProtocol protocol, MessageDispatcher dispatcher, System.Action<string> logger) : base(socket, protocol, new MessageFramer(protocol), logger)
         {
             this.Dispatcher = dispatcher;
+            this.BeginBufferingReceivedData();
         }
 
         public MessageDispatcher Dispatcher { get; private set; }

@@ -57,6 +57,7 @@ namespace RallaRia.Core.Messaging.Tcp
             MessageStartTimeout   = DefaultMessageStartTimeout;
             MessageReceiveTimeout = DefaultMessageReceiveTimeout;
             StopEvent             = stopEvent;
+            BeginBufferingReceivedData();
         }
 
         public QueuedTcpMessageConnection(Socket socket, MessageProtocol protocol, EventWaitHandle stopEvent) :
@@ -70,6 +71,7 @@ namespace RallaRia.Core.Messaging.Tcp
             MessageStartTimeout   = DefaultMessageStartTimeout;
             MessageReceiveTimeout = DefaultMessageReceiveTimeout;
             StopEvent             = stopEvent;
+            BeginBufferingReceivedData();
         }
 
         public int MessageStartTimeout   { get; set; }

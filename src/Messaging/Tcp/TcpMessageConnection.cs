@@ -25,8 +25,6 @@ namespace RallaRia.Core.Messaging.Tcp
             this.MessageFramer = framer;
             this.MessageFramer.MessageStarted += this.MessageStarted;
             this.MessageFramer.MessageFramed += this.MessageFramed;
-
-            this.BeginBufferingReceivedData();
         }
 
         private byte[] MessageBuffer { get; set; }
@@ -75,7 +73,11 @@ namespace RallaRia.Core.Messaging.Tcp
             }
         }
 
-        private void BeginBufferingReceivedData()
+        /// <summary>
+        /// Subclasses call this at the end of their constructors, so a message that arrives at once
+        /// finds what MessageFramed uses already set.
+        /// </summary>
+        protected void BeginBufferingReceivedData()
         {
             this.Socket.BeginReceive(this.MessageBuffer, 0, this.MessageBuffer.Length, SocketFlags.None, this.OnReceive, null);
         }
