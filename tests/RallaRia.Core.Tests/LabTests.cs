@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -22,8 +21,7 @@ namespace RallaRia.Core.Tests
         public void BroadcastDiscoveryConnectsToTheDeviceAndUploads()
         {
             int port = DevicePort();
-            string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
+            string path = MfmSyncTests.WriteTempFile(new byte[] { 1, 2, 3 });
             using (var client = new MfmSyncClient(x => { }, 1, "Tests"))
             {
                 client.ConnectWithBroadcastDiscovery(port, 3000);

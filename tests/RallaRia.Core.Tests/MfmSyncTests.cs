@@ -189,7 +189,7 @@ namespace RallaRia.Core.Tests
             Assert.False(File.Exists(Path.Combine(folder, "..", "x.txt")));
         }
 
-        private static string WriteTempFile(byte[] bytes)
+        internal static string WriteTempFile(byte[] bytes)
         {
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, bytes);
