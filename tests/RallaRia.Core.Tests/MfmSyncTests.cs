@@ -42,6 +42,34 @@ namespace RallaRia.Core.Tests
         }
 
         [Fact]
+        public void OneUploadServerTakesTenUploadsInARowFromNewClients()
+        {
+            var received = new List<string>();
+            var sent = new List<string>();
+            int port = TcpPort.FindNextAvailablePort();
+            var server = MfmSyncServer.CreateUploadServer((s, name) => { lock (received) received.Add(name); }, port, null);
+            server.Start();
+            try
+            {
+                for (int i = 0; i < 10; i++)
+                {
+                    string path = WriteTempFile(new byte[] { (byte)i });
+                    using (var client = new MfmSyncClient(x => { }, 1, "Tests"))
+                    {
+                        client.Connect(new IPEndPoint(IPAddress.Loopback, port));
+                        client.Upload(path);
+                    }
+                    sent.Add(Path.GetFileName(path));
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
+            Assert.Equal(sent, received);
+        }
+
+        [Fact]
         public void DownloadWritesEverySampleFile()
         {
             string[] samples = { WriteTempFile(new byte[] { 4, 5 }), WriteTempFile(new byte[] { 6, 7, 8 }) };

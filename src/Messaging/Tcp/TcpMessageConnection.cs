@@ -47,11 +47,6 @@ namespace RallaRia.Core.Messaging.Tcp
 
         private void OnReceive(System.IAsyncResult result)
         {
-            if (!this.IsActive)
-            {
-                return;
-            }
-
             try
             {
                 int bytesReceived = this.Socket.EndReceive(result);
@@ -70,6 +65,10 @@ namespace RallaRia.Core.Messaging.Tcp
             {
                 this.Close();
                 this.LogMessage(e.ToString());
+            }
+            catch (System.ObjectDisposedException)
+            {
+                // The connection was closed on this side: the receive ends quietly.
             }
         }
 
