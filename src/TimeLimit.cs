@@ -59,21 +59,22 @@ namespace RallaRia.Core
         }
 
         /// <summary>
-        /// Resumes from the time left, so Stop followed by Start works as a pause.
+        /// Resumes from the time left, so Stop followed by Start works as a pause. Interval stays,
+        /// so Reset still restarts at the full interval, and an expired timer stays expired.
         /// </summary>
         public void Start()
         {
             if(!IsInfinite() && !IsRunning)
             {
-                Initialize(Remaining);
+                _remaining = Remaining;
                 _startTime = Environment.TickCount;
                 IsRunning  = true;
             }
         }
 
         /// <summary>
-        /// Restarts at a new interval. A value of 0 becomes infinite in Initialize, yet the timer
-        /// is still marked running.
+        /// Restarts at a new interval. A value of 0 becomes infinite in Initialize, so the timer
+        /// is not marked running.
         /// </summary>
         public void Start(int intervalInMilliseconds)
         {
@@ -87,7 +88,7 @@ namespace RallaRia.Core
             {
                 Reset(intervalInMilliseconds);
                 _startTime = Environment.TickCount;
-                IsRunning  = true;
+                IsRunning  = !IsInfinite();
             }
         }
 

@@ -60,8 +60,13 @@ namespace RallaRia.Core.Collections
                         // Resetting while the lock is held is safe because a later Enqueue needs
                         // the same lock and will set the event again.
                         _enqueuedEvent.Reset();
-                        return _itemQueue.Dequeue();
+                        if (_itemQueue.Count > 0)
+                        {
+                            return _itemQueue.Dequeue();
+                        }
                     }
+                    // Another consumer woken by the same Enqueue took the item: wait again.
+                    return Dequeue(millisecondsTimeout);
                 case 1:
                     // The stop event wins only if no item signal came first; WaitAny returns the
                     // lowest signalled index.

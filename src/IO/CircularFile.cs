@@ -39,10 +39,6 @@ namespace RallaRia.Core.IO
         private const int FileHeaderSize = 3 * sizeof(int);
         private const int LenHeaderSize = sizeof(int);
         private const Endian Endianness = Endian.Big;
-        /// <summary>
-        /// Static, so this one buffer is shared by every CircularFile instance, not just this one.
-        /// </summary>
-        private static readonly byte[] LenBuffer = new byte[LenHeaderSize];
         private readonly int _maxSize;
         private readonly string _path;
         private readonly Stream _stream;
@@ -384,7 +380,9 @@ namespace RallaRia.Core.IO
         {
             if (!_disposed)
             {
-                if (_stream != null && _header != null)
+                // Only on Dispose: the finalizer must not touch the stream, which may already have
+                // been finalized. Write has already stored the offsets after every record.
+                if (disposing && _stream != null && _header != null)
                 {
                     if (_access != FileAccess.Read)
                     {
@@ -394,7 +392,7 @@ namespace RallaRia.Core.IO
                     }
                 }
 
-                if (_stream != null)
+                if (disposing && _stream != null)
                 {
                     _stream.Close();
                 }
@@ -567,24 +565,27 @@ namespace RallaRia.Core.IO
             // save the offset
             long offset = stream.Position;
 
-            if (remFileLen >= LenBuffer.Length)
+            // A buffer of its own per call, so instances used on different threads never share one.
+            var lenBuffer = new byte[LenHeaderSize];
+
+            if (remFileLen >= lenBuffer.Length)
             {
                 // read the record length
-                stream.Read(LenBuffer, 0, LenBuffer.Length);
+                stream.Read(lenBuffer, 0, lenBuffer.Length);
             }
             else
             {
                 // read the length, this time wrapping from the end to the beginning
-                stream.Read(LenBuffer, 0, remFileLen);
+                stream.Read(lenBuffer, 0, remFileLen);
                 stream.Seek(FileHeaderSize, SeekOrigin.Begin);
-                stream.Read(LenBuffer, remFileLen, LenBuffer.Length - remFileLen);
+                stream.Read(lenBuffer, remFileLen, lenBuffer.Length - remFileLen);
             }
 
             // reset the stream position
             if (resetStream)
                 stream.Seek(offset - stream.Position, SeekOrigin.Current);
 
-            return (ConverterUtil.ToInt32(LenBuffer, 0, LenBuffer.Length, Endianness));
+            return (ConverterUtil.ToInt32(lenBuffer, 0, lenBuffer.Length, Endianness));
         }
 
         /// <summary>
@@ -620,8 +621,9 @@ namespace RallaRia.Core.IO
 
             if (oldDataLen >= data.Length)
             {
-                // if we can write in one shot
-                if (remainingFileSize >= data.Length)
+                // if we can write in one shot; data ending exactly at MaxOffset takes the wrap
+                // branch, so the stream and the new free slot land on offset 12, as in ReadData
+                if (remainingFileSize > data.Length)
                 {
                     stream.Write(data, 0, data.Length);
                 }

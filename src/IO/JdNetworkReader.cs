@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 
 namespace RallaRia.Core.IO
@@ -38,6 +39,8 @@ namespace RallaRia.Core.IO
             if (stopEvent == null)
                 throw new ArgumentNullException("stopEvent");
             _stream = stream;
+            // Read needs the raw socket, so it is taken from the stream, which keeps it protected.
+            _socket = (Socket)typeof(NetworkStream).GetProperty("Socket", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(stream, null);
             _timeLimit = timeLimit;
             _stopEvent = stopEvent;
             // Network reads always keep a copy of the bytes, so a message can be looked at again
@@ -86,8 +89,6 @@ namespace RallaRia.Core.IO
                 throw new ArgumentNullException("socket");
             if (stopEvent == null)
                 throw new ArgumentNullException("stopEvent");
-            // Read needs the raw socket, so readers built from a NetworkStream alone have no
-            // socket to read from.
             _socket = socket;
 
             _stopEvent = stopEvent;
@@ -143,12 +144,15 @@ namespace RallaRia.Core.IO
                         throw state.Exception;
                     break;
                 case 1:
+                    // As on a timeout, a receive that finishes late adds nothing to the checksum.
+                    state.TimeoutOccurred = true;
+                    Win32APIs.CancelIo(_socket.Handle);
                     throw new ThreadStoppedException();
             }
 
             // Index has moved forward by the bytes received; when the peer closes early this is
             // less than asked for and no exception is thrown.
-            return state.Index;
+            return state.Index - index;
         }
 
         public override Int32 Read(Char[] buffer, Int32 index, Int32 count)
@@ -191,7 +195,9 @@ namespace RallaRia.Core.IO
         public override Byte[] ReadBytes(Int32 count)
         {
             var buffer = new byte[count];
-            Read(buffer, 0, buffer.Length);
+            // As in the base reader, a peer that closes before count bytes ends the read.
+            if (Read(buffer, 0, buffer.Length) < count)
+                throw new EndOfStreamException();
             return buffer;
         }
 
@@ -261,7 +267,7 @@ namespace RallaRia.Core.IO
                     state.Count -= n;
                     // Receives keep being chained until the whole count has arrived, since one
                     // receive may return fewer bytes.
-                    if (state.Index < state.TotLen)
+                    if (state.Count > 0)
                         state.Socket.BeginReceive(state.Buffer, state.Index, state.Count, SocketFlags.None, AsyncReceive, state);
                     else
                         state.EndEvent.Set();

@@ -112,23 +112,27 @@ namespace RallaRia.Core.Util
 			System.Collections.Generic.List<T> partition = new System.Collections.Generic.List<T>();
 
 			// The source is enumerated once, lazily, as the caller iterates.
-			System.Collections.Generic.IEnumerator<T> enumerator = items.GetEnumerator();
-			while (enumerator.MoveNext())
+			// Disposed when the pieces end or the caller stops early, so a source backed by a file
+			// or reader is released.
+			using (System.Collections.Generic.IEnumerator<T> enumerator = items.GetEnumerator())
 			{
-				T item = enumerator.Current;
-				if (partition.Count < count)
+				while (enumerator.MoveNext())
 				{
-					partition.Add(item);
-				}
-				else
-				{
-					// A fresh list follows each yield, so pieces already handed out are never
-					// changed afterwards.
-					yield return partition;
-					partition = new System.Collections.Generic.List<T>();
+					T item = enumerator.Current;
 					if (partition.Count < count)
 					{
 						partition.Add(item);
+					}
+					else
+					{
+						// A fresh list follows each yield, so pieces already handed out are never
+						// changed afterwards.
+						yield return partition;
+						partition = new System.Collections.Generic.List<T>();
+						if (partition.Count < count)
+						{
+							partition.Add(item);
+						}
 					}
 				}
 			}

@@ -73,9 +73,12 @@ namespace RallaRia.Core.Util
 				outReaderWriter.Finished.WaitOne();
 			}
 
-			if (0 != process.ExitCode)
+			int exitCode = process.ExitCode;
+			process.Dispose();
+
+			if (0 != exitCode)
 				throw new ApplicationException(
-					$"{cmd} failed (exit code = {process.ExitCode:d}).");
+					$"{cmd} failed (exit code = {exitCode:d}).");
 		}
 
 		/// <summary>

@@ -40,6 +40,14 @@ namespace RallaRia.Core.Tests
                     Assert.Equal(Enumerable.Range(Math.Max(1, i - 2), Math.Min(i, 3)).Select(n => Record(n, 7)), records);
                 }
             }
+
+            // The second record ends exactly at the end of the file.
+            using (var file = CircularFile.Create(_path, 58, FileAccess.ReadWrite))
+            {
+                file.Write(Record(1, 10));
+                file.Write(Record(2, 28));
+                Assert.Equal(new[] { Record(2, 28) }, file.Read().Take(3).ToList());
+            }
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RallaRia.Core.Collections;
@@ -18,6 +19,15 @@ namespace RallaRia.Core.Tests
             Assert.Equal("item", queue.Dequeue(5000));
 
             Assert.Throws<TimeoutException>(() => queue.Dequeue(100));
+
+            // One item wakes both waiting consumers; the one that finds it gone waits for the next.
+            var first = Task.Run(() => queue.Dequeue(5000));
+            var second = Task.Run(() => queue.Dequeue(5000));
+            Thread.Sleep(300);
+            queue.Enqueue("one");
+            Thread.Sleep(300);
+            queue.Enqueue("two");
+            Assert.Equal(new[] { "one", "two" }, new[] { first.Result, second.Result }.OrderBy(s => s));
 
             stop.Set();
             Assert.Throws<ThreadStoppedException>(() => queue.Dequeue());

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -25,6 +26,22 @@ namespace RallaRia.Core.Tests
                 Assert.Equal((short)-2, reader.ReadInt16());
                 Assert.Equal("ok", reader.ReadAsciiBytes(2));
                 Assert.Equal(writer.Checksum, reader.Checksum);
+
+                writer.Write(new byte[] { 1, 2, 3, 4 });
+                writer.Flush();
+                var buffer = new byte[8];
+                Assert.Equal(4, reader.Read(buffer, 3, 4));
+                Assert.Equal(new byte[] { 0, 0, 0, 1, 2, 3, 4, 0 }, buffer);
+            }
+
+            // A reader made from a stream reads, and a peer that closes midway ends the read.
+            Connect(out client, out server);
+            using (var reader = new JdNetworkReader(new NetworkStream(server, true)))
+            {
+                client.Send(new byte[] { 0, 0, 0, 7, 1, 2 });
+                client.Close();
+                Assert.Equal(7, reader.ReadInt32());
+                Assert.Throws<EndOfStreamException>(() => reader.ReadInt32());
             }
         }
 
@@ -66,6 +83,8 @@ namespace RallaRia.Core.Tests
             paused.Start();
             Thread.Sleep(100);
             Assert.InRange(paused.Remaining, left - 5000, left - 50);
+            paused.Reset();
+            Assert.Equal(10000, paused.Remaining);
         }
 
         private static void Connect(out Socket client, out Socket server)
