@@ -66,7 +66,7 @@ namespace RallaRia.Core.Messaging
             if (validBufferLength >= this.LengthByteCount)
             {
                 Int32 messageLength = ConverterUtil.ToInt32(buffer, startPosition, this.LengthByteCount);
-                if (messageLength >= 0 && validBufferLength >= this.LengthByteCount + messageLength)
+                if (messageLength >= 0 && validBufferLength - this.LengthByteCount >= messageLength)
                 {
                     endPosition = startPosition + this.LengthByteCount + messageLength;
                     return true;

@@ -67,6 +67,7 @@ namespace RallaRia.Core.Network
             finally
             {
                 mutex.ReleaseMutex();
+                mutex.Dispose();
             }
         }
     }

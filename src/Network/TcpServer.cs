@@ -84,6 +84,9 @@ namespace RallaRia.Core.Network
         {
             if (IsShutdown)
             {
+                // Reset before the listener accepts so handlers of this run do not see the stop
+                // signal from a previous run.
+                _stopEvent.Reset();
                 lock (_listenerLock)
                 {
                     // IPEndPoint is read back from the listener afterwards, so port 0 becomes the
@@ -93,9 +96,6 @@ namespace RallaRia.Core.Network
                     _listener.BeginAcceptSocket(OnAccept, _listener);
                     IPEndPoint = (IPEndPoint)_listener.LocalEndpoint;
                 }
-                // Reset after the listener exists so handlers of this run do not see the stop
-                // signal from a previous run.
-                _stopEvent.Reset();
                 return;
             }
             // Starting twice throws instead of opening a second listener.
@@ -145,20 +145,22 @@ namespace RallaRia.Core.Network
                     HandleConnection(connection);
                     StoreConnection(connection);
                 }
-
-                if (!IsShutdown)
-                {
-                    lock (_listenerLock)
-                    {
-                        // OnAccept ignores its state argument, so null here is equivalent to the
-                        // listener passed in Start.
-                        _listener.BeginAcceptSocket(OnAccept, null);
-                    }
-                }
             }
             catch (Exception x)
             {
                 HandleException(connection, x);
+            }
+
+            // The next accept begins after a failed accept or handler too, and the listener is
+            // looked at under the lock, so a Stop in between is seen.
+            lock (_listenerLock)
+            {
+                if (_listener != null)
+                {
+                    // OnAccept ignores its state argument, so null here is equivalent to the
+                    // listener passed in Start.
+                    _listener.BeginAcceptSocket(OnAccept, null);
+                }
             }
         }
 

@@ -64,8 +64,8 @@ namespace RallaRia.Core.Network
         }
 
         /// <summary>
-        /// Throws TimeoutException if the connect does not finish in time. A refused connect never
-        /// sets the event, so it also ends as a timeout.
+        /// Throws TimeoutException if the connect does not finish in time, and the SocketException
+        /// of a refused or failed connect. Either way the socket is closed.
         /// </summary>
         public static Socket Connect(IPEndPoint remoteEndPoint, int timeoutInMilliseconds)
         {
@@ -80,11 +80,13 @@ namespace RallaRia.Core.Network
 
                 if (!connectionEvent.WaitOne(timeoutInMilliseconds, false))
                 {
+                    newSocket.Close();
                     throw new TimeoutException();
                 }
 
                 if (connectionArgs.Exception != null)
                 {
+                    newSocket.Close();
                     throw connectionArgs.Exception;
                 }
 
@@ -175,8 +177,8 @@ namespace RallaRia.Core.Network
         }
 
         /// <summary>
-        /// Callback for BeginConnect; the event is set only on success, so a caller waiting on a
-        /// failed connect ends in a timeout.
+        /// Callback for BeginConnect; the event is set on success and, with the error kept, on a
+        /// refused or failed connect.
         /// </summary>
         private static void OnConnected(IAsyncResult result)
         {
@@ -191,7 +193,14 @@ namespace RallaRia.Core.Network
                 Socket socket = connectionArgs.Socket;
                 if (socket != null)
                 {
-                    socket.EndConnect(result);
+                    try
+                    {
+                        socket.EndConnect(result);
+                    }
+                    catch (SocketException x)
+                    {
+                        connectionArgs.Exception = x;
+                    }
                     connectionArgs.ConnectionEvent.Set();
                 }
             }
@@ -275,6 +284,8 @@ namespace RallaRia.Core.Network
                     }
                 }
                 catch (TimeoutException) {}
+                // A refused address is passed over like one that does not answer.
+                catch (SocketException) {}
                 catch(ThreadAbortException) {}
                 catch(Exception x)
                 {

@@ -57,9 +57,9 @@ namespace RallaRia.Core.Network
             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             socket.EnableBroadcast = true;
             socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.PacketInformation, true);
-            socket.Bind(state.RemoteEndPoint);
-
+            // Stored before Bind, so a port already in use still leaves the socket to be closed.
             state.Socket = socket;
+            socket.Bind(state.RemoteEndPoint);
         }
 
         public static void BroadcastMessage(ref UdpState state, byte[] message)

@@ -57,6 +57,10 @@ namespace RallaRia.Core.Tests
                 _framer.BufferAndFrameBytes(bytes.Skip(index).Take(count).ToArray(), count);
             }
             Assert.Equal(data, ((MfmSyncFileDataMessage)Assert.Single(_framed)).Data);
+
+            // A length close to the largest integer is not yet a whole message.
+            int end = 0;
+            Assert.False(PrependedLengthMessageByteChecker.CreateFourByteLengthChecker().IsCompleteMessage(new byte[] { 0x7F, 0xFF, 0xFF, 0xFF, 1, 2 }, 0, 6, ref end));
         }
 
         [Fact]
@@ -65,6 +69,9 @@ namespace RallaRia.Core.Tests
             byte[] bytes = _protocol.Serialize(new MfmSyncMessage(MfmSyncCommandType.Ok));
             Assert.Equal(new byte[] { 0, 5, MfmSyncMessage.MessageVersion, (byte)MfmSyncCommandType.Ok, 0, 0 }, bytes.Take(6));
             Assert.Equal(bytes.Length, 2 + (bytes[0] << 8 | bytes[1]));
+            // The last byte sums every byte between the length and itself, also past 255 bytes.
+            byte[] longName = _protocol.Serialize(new MfmSyncFileNameMessage(new string('n', 300)));
+            Assert.Equal((byte)longName.Skip(2).Take(longName.Length - 3).Sum(b => b), longName.Last());
 
             var version = (MfmSyncVersionMessage)RoundTrip(new MfmSyncVersionMessage(1, 1, 0));
             Assert.Equal(new short[] { 1, 1, 0 }, new[] { version.Major, version.Minor, version.Build });

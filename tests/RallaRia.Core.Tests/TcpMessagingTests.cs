@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using RallaRia.Core.Messaging;
 using RallaRia.Core.Messaging.Mfm;
 using RallaRia.Core.Messaging.Mfm.Messages;
@@ -21,10 +22,14 @@ namespace RallaRia.Core.Tests
             var server = new TcpServer(IPAddress.Loopback, 0, null);
             var handled = new ManualResetEvent(false);
             TcpServerEventArgs args = null;
-            server.AsyncConnectionHandler = (s, e) => { args = e; handled.Set(); };
+            int calls = 0;
+            // The first handler call fails; the server goes on accepting.
+            server.AsyncConnectionHandler = (s, e) => { if (++calls == 1) throw new InvalidOperationException(); args = e; handled.Set(); };
             server.Start();
+            using (var failed = new TcpClient())
             using (var client = new TcpClient())
             {
+                failed.Connect(server.IPEndPoint);
                 client.Connect(server.IPEndPoint);
                 Assert.True(handled.WaitOne(5000));
                 Assert.Equal(client.Client.LocalEndPoint, args.Connection.RemoteEndPoint);
@@ -58,6 +63,10 @@ namespace RallaRia.Core.Tests
             {
                 server.Stop();
             }
+
+            // Nothing listens any more: the connect is refused at once.
+            var refused = Task.Run(() => new QueuedTcpMessageConnection(server.IPEndPoint, new MfmSyncProtocol()));
+            Assert.IsType<SocketException>(Assert.Throws<AggregateException>(() => refused.Wait(5000)).InnerException);
         }
 
         [Fact]

@@ -244,7 +244,16 @@ namespace RallaRia.Core.Messaging.Mfm
         {
             // The address family comes from the endpoint, so IPv6 endpoints work as well as IPv4.
             Socket socket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-            socket.Connect(endPoint);
+            try
+            {
+                socket.Connect(endPoint);
+            }
+            catch
+            {
+                // A server that refuses or cannot be reached leaves no socket open.
+                socket.Close();
+                throw;
+            }
             _connection = CreateConnection(socket);
         }
         /// <summary>

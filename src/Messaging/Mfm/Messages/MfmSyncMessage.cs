@@ -35,8 +35,8 @@ namespace RallaRia.Core.Messaging.Mfm.Messages
 			writer.Write((byte)CommandType);
 			WriteCommandData(writer);
 			// The checksum excludes the length, so the running sum of all bytes written is
-			// corrected by subtracting Length before truncating to a byte.
-			writer.Write((byte)(writer.Checksum - Length));
+			// corrected by subtracting both bytes of Length before truncating to a byte.
+			writer.Write((byte)(writer.Checksum - (Length >> 8) - (Length & 0xFF)));
 		}
 
 		protected virtual void WriteCommandData(JdBinaryWriter writer)
