@@ -3,11 +3,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using RallaRia.Core.Messaging;
 using RallaRia.Core.Messaging.Mfm;
 using RallaRia.Core.Messaging.Mfm.Errors;
 using RallaRia.Core.Messaging.Mfm.Messages;
 using RallaRia.Core.Messaging.Mfm.Server;
+using RallaRia.Core.Messaging.Mfm.Server.States;
 using RallaRia.Core.Messaging.Tcp;
 using RallaRia.Core.Network;
 using Xunit;
@@ -53,6 +55,9 @@ namespace RallaRia.Core.Tests
             {
                 for (int i = 0; i < 10; i++)
                 {
+                    // The server keeps one state for all its clients: the next one connects once
+                    // the last one's Bye has taken it back to idle.
+                    Assert.True(SpinWait.SpinUntil(() => ((MfmSyncServerProtocol)server.Protocol).Handler.CurrentState is IdleState, 5000));
                     string path = WriteTempFile(new byte[] { (byte)i });
                     using (var client = new MfmSyncClient(x => { }, 1, "Tests"))
                     {
