@@ -8,33 +8,7 @@ namespace RallaRia.Core.Network
 {
     public class TcpConnection
     {
-        private CloseConnectionHandler connectionClosed;
-
-        public event CloseConnectionHandler ConnectionClosed
-        {
-            add
-            {
-                CloseConnectionHandler oldHandler;
-                CloseConnectionHandler newHandler = connectionClosed;
-                do
-                {
-                    oldHandler = newHandler;
-                    CloseConnectionHandler combinedHandler = (CloseConnectionHandler)global::System.Delegate.Combine(oldHandler, value);
-                    newHandler = global::System.Threading.Interlocked.CompareExchange<CloseConnectionHandler>(ref connectionClosed, combinedHandler, oldHandler);
-                } while ((object)newHandler != (object)oldHandler);
-            }
-            remove
-            {
-                CloseConnectionHandler oldHandler;
-                CloseConnectionHandler newHandler = connectionClosed;
-                do
-                {
-                    oldHandler = newHandler;
-                    CloseConnectionHandler removedHandler = (CloseConnectionHandler)global::System.Delegate.Remove(oldHandler, value);
-                    newHandler = global::System.Threading.Interlocked.CompareExchange<CloseConnectionHandler>(ref connectionClosed, removedHandler, oldHandler);
-                } while ((object)newHandler != (object)oldHandler);
-            }
-        }
+        public event CloseConnectionHandler ConnectionClosed;
 
         public TcpConnection(SocketInformation socketInfo)
             : this(socketInfo, null)
@@ -103,9 +77,9 @@ namespace RallaRia.Core.Network
 
         public void Close()
         {
-            if (connectionClosed != null)
+            if (ConnectionClosed != null)
             {
-                connectionClosed(this, Socket.RemoteEndPoint);
+                ConnectionClosed(this, Socket.RemoteEndPoint);
             }
             Socket.Close();
         }
