@@ -121,13 +121,13 @@ namespace RallaRia.Core
         {
             var isEqual = false;
 
-            var timebase = obj as TimeLimit;
-            if(timebase != null)
+            var other = obj as TimeLimit;
+            if(other != null)
             {
-                isEqual = (this == timebase) ||
-                          (Interval  == timebase.Interval &&
-                           IsRunning == timebase.IsRunning &&
-                           _startTime.Equals(timebase._startTime));
+                isEqual = (this == other) ||
+                          (Interval  == other.Interval &&
+                           IsRunning == other.IsRunning &&
+                           _startTime.Equals(other._startTime));
             }
 
             return isEqual;

@@ -50,22 +50,22 @@ namespace RallaRia.Core.Crypto
             ProtectedMemory.Unprotect(encryptedData, MemoryProtectionScope.SameProcess);
             // Unprotect decrypts encryptedData in place. The finally block re-protects it even
             // when the copy throws, so the caller's stored array is not left readable.
-            byte[] eData;
+            byte[] clearData;
             try
             {
                 // encryptedData length is a multiple of 16
                 // data is constant length of what we need
-                eData = new byte[clearDataLen];
+                clearData = new byte[clearDataLen];
 
                 // copy the decrypted data to the byte array
-                Buffer.BlockCopy(encryptedData, 0, eData, 0, eData.Length);
+                Buffer.BlockCopy(encryptedData, 0, clearData, 0, clearData.Length);
             }
             finally
             {
                 // re-protect the memory space
                 ProtectedMemory.Protect(encryptedData, MemoryProtectionScope.SameProcess);
             }
-            return eData; //eData has original length
+            return clearData; //clearData has original length
         }
 
         /// <summary>

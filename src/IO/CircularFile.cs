@@ -285,13 +285,13 @@ namespace RallaRia.Core.IO
                 _stream.Seek(_header.WriteOffset - _stream.Position, SeekOrigin.Current);
 
             // test the limits of the input
-            var maxDataDataLen = _header.MaxOffset - (FileHeaderSize + LenHeaderSize*2);
+            var maxDataLen = _header.MaxOffset - (FileHeaderSize + LenHeaderSize*2);
             // A record needs its own 4-byte length plus room for the following free slot's length.
             // With MaxOffset 100, the largest record is 100 - 20 = 80 bytes.
-            if (data.Length > maxDataDataLen)
+            if (data.Length > maxDataLen)
             {
                 throw new ArgumentOutOfRangeException(string.Format("Data length is too long ({0} byte max)",
-                                                                    maxDataDataLen));
+                                                                    maxDataLen));
             }
 
             // write the data to the file
@@ -745,12 +745,12 @@ namespace RallaRia.Core.IO
                             SeekOrigin.Current);
 
             // save the next slot length
-            var nexSlotLen = ReadDataLen(stream, header, true);
+            var nextSlotLen = ReadDataLen(stream, header, true);
 
             // reset the stream - one last time
             stream.Seek(bufferOffset - stream.Position, SeekOrigin.Current);
 
-            return nexSlotLen;
+            return nextSlotLen;
         }
 
         // Nested Classes (2)

@@ -146,26 +146,26 @@ namespace RallaRia.Core.Network
 
         public static IEnumerable<IPAddress> GetUsableLocalIpAddresses(IPAddress address, IPAddress subnetMask)
         {
-            byte[] address1Bytes = address.GetAddressBytes();
-            byte[] address2Bytes = subnetMask.GetAddressBytes();
+            byte[] addressBytes = address.GetAddressBytes();
+            byte[] subnetMaskBytes = subnetMask.GetAddressBytes();
 
-            if (address1Bytes.Length != address2Bytes.Length)
+            if (addressBytes.Length != subnetMaskBytes.Length)
             {
                 throw new ArgumentException();
             }
 
-            var address1AndAddress2 = new byte[address1Bytes.Length];
-            var address1OrAddress2  = new byte[address1Bytes.Length];
+            var networkAddressBytes   = new byte[addressBytes.Length];
+            var broadcastAddressBytes = new byte[addressBytes.Length];
 
-            for (int i = 0; i < address1AndAddress2.Length; i++)
+            for (int i = 0; i < networkAddressBytes.Length; i++)
             {
-                address1AndAddress2[i] = (byte) (address1Bytes[i] & address2Bytes[i]);
+                networkAddressBytes[i]   = (byte) (addressBytes[i] & subnetMaskBytes[i]);
                 // OR with the inverted mask sets all host bits, which gives the broadcast address.
-                address1OrAddress2[i]  = (byte) (address1Bytes[i] | ~address2Bytes[i]);
+                broadcastAddressBytes[i] = (byte) (addressBytes[i] | ~subnetMaskBytes[i]);
             }
 
-            int startAddress = ConverterUtil.ToInt32(address1AndAddress2, 0);
-            int endAddress   = ConverterUtil.ToInt32(address1OrAddress2, 0);
+            int startAddress = ConverterUtil.ToInt32(networkAddressBytes, 0);
+            int endAddress   = ConverterUtil.ToInt32(broadcastAddressBytes, 0);
 
             int currentAddress = startAddress;
             // The loop increments before yielding, so the network address itself is skipped.

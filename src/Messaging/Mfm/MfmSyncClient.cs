@@ -362,18 +362,18 @@ namespace RallaRia.Core.Messaging.Mfm
                     // The first reply is read untyped because it is either a data chunk or, for an
                     // empty file, UploadComplete directly.
                     Message response = _connection.Receive();
-                    MfmSyncMessage message2 = new MfmSyncMessage(MfmSyncCommandType.UploadContinue);
+                    MfmSyncMessage continueMessage = new MfmSyncMessage(MfmSyncCommandType.UploadContinue);
                     while (response is MfmSyncFileDataMessage)
                     {
                         byte[] data = ((MfmSyncFileDataMessage)response).Data;
                         stream.Write(data, 0, data.Length);
                         // Each chunk is acknowledged with UploadContinue. The reply is either the
                         // next chunk or the end marker.
-                        response = DoTransaction<MfmSyncMessage>(message2);
+                        response = DoTransaction<MfmSyncMessage>(continueMessage);
                     }
                     if(!IsCommandType(response, MfmSyncCommandType.UploadComplete))
                     {
-                        throw new MfmSyncException(new InvalidResponseErrorInfo(message2, response as MfmSyncMessage));
+                        throw new MfmSyncException(new InvalidResponseErrorInfo(continueMessage, response as MfmSyncMessage));
                     }
                     // The UploadReceived reply decides whether another file follows.
                     message = DoTransaction<MfmSyncMessage>(new MfmSyncMessage(MfmSyncCommandType.UploadReceived));
@@ -414,8 +414,8 @@ namespace RallaRia.Core.Messaging.Mfm
             }
             // Ok acknowledges the version before the identity is requested.
             SendMessage(new MfmSyncMessage(MfmSyncCommandType.Ok));
-            MfmSyncDeviceIdentityMessage sn = DoTransaction<MfmSyncDeviceIdentityMessage>(new MfmSyncMessage(MfmSyncCommandType.DeviceIdentifierRequest));
-            _deviceIdentifier =  sn.Identity;
+            MfmSyncDeviceIdentityMessage identityMessage = DoTransaction<MfmSyncDeviceIdentityMessage>(new MfmSyncMessage(MfmSyncCommandType.DeviceIdentifierRequest));
+            _deviceIdentifier = identityMessage.Identity;
             // This final Ok ends the handshake. The caller's sync type request comes next.
             SendMessage(new MfmSyncMessage(MfmSyncCommandType.Ok));
         }

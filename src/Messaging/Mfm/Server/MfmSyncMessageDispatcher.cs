@@ -70,9 +70,9 @@ namespace RallaRia.Core.Messaging.Mfm.Server
                 // message gives 1 to 10. Messages shorter than 2 bytes make Next throw.
                 var dispatchList = Algorithm.Partition(rawData, random.Next(1, rawData.Length-1));
 
-                foreach (var list in dispatchList)
+                foreach (var chunk in dispatchList)
                 {
-                    connection.Send(list.ToArray());
+                    connection.Send(chunk.ToArray());
                     // Waits 0 to 24 ms between chunks so they are less likely to arrive together.
                     Thread.Sleep(random.Next(0,25));
                 }
