@@ -988,7 +988,7 @@ namespace RallaRia.Core.IO
                 // The constructor re-seeks the shared stream. The clone's start offset is the
                 // file's current ReadOffset, not the original's; the other fields are copied
                 // afterwards, and the bookmark map is copied so the two do not share it.
-                var it = new Iterator(_file)
+                return new Iterator(_file)
                              {
                                  _readOffset = _readOffset,
                                  Index = Index,
@@ -996,7 +996,6 @@ namespace RallaRia.Core.IO
                                  _currData = _currData,
                                  _bookMarkMap = new SortedDictionary<int, int>(_bookMarkMap)
                              };
-                return it;
             }
 
             #endregion

@@ -129,7 +129,7 @@ namespace RallaRia.Core.IO
                     _stream.WriteTimeout = TimeLimit.Remaining;
                     _stream.Write(buffer, index, count);
                 }
-                catch (System.IO.IOException ex)
+                catch (IOException ex)
                 {
                     var socketException = ex.InnerException as SocketException;
                     // 10060 is the Winsock timeout error; it is turned into a TimeLimitException

@@ -105,16 +105,16 @@ namespace RallaRia.Core.Util
 		}
 
 		// Partitions a list into pieces of {count} length.  Yields each piece as an enumeration.
-		public static System.Collections.Generic.IEnumerable<System.Collections.Generic.List<T>> Partition<T>(
-			System.Collections.Generic.IEnumerable<T> items, int count
+		public static IEnumerable<List<T>> Partition<T>(
+			IEnumerable<T> items, int count
 		)
 		{
-			System.Collections.Generic.List<T> partition = new System.Collections.Generic.List<T>();
+			List<T> partition = new List<T>();
 
 			// The source is enumerated once, lazily, as the caller iterates.
 			// Disposed when the pieces end or the caller stops early, so a source backed by a file
 			// or reader is released.
-			using (System.Collections.Generic.IEnumerator<T> enumerator = items.GetEnumerator())
+			using (IEnumerator<T> enumerator = items.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
@@ -128,7 +128,7 @@ namespace RallaRia.Core.Util
 						// A fresh list follows each yield, so pieces already handed out are never
 						// changed afterwards.
 						yield return partition;
-						partition = new System.Collections.Generic.List<T>();
+						partition = new List<T>();
 						if (partition.Count < count)
 						{
 							partition.Add(item);

@@ -286,7 +286,7 @@ namespace RallaRia.Core.Messaging.Mfm
             DoTransaction(MfmSyncCommandType.SyncTypeRequest, new[] {MfmSyncCommandType.SyncAll, MfmSyncCommandType.SyncRecent});
             int fileNumber = 1;
             // getting the progress percent done
-            double progressPercent = Convert.ToDouble(100/((double) paths.Count));
+            double progressPercent = 100.0 / paths.Count;
             foreach (string path in paths)
             {
                 // the report progress defined by the caller will get called.

@@ -72,7 +72,7 @@ namespace RallaRia.Core.Messaging.Mfm
         private static void VerifyChecksum(JdBinaryReader reader, short length)
         {
             // Checksum is the last byte
-            var checksum = reader.ReadByte();
+            reader.ReadByte();
         }
 
         /// <summary>

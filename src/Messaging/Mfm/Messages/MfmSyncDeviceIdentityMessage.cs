@@ -64,8 +64,7 @@ namespace RallaRia.Core.Messaging.Mfm.Messages
 		{
 			var identityBytes = new byte[CommandData.Length - 1];
 			Array.Copy(CommandData, 1, identityBytes, 0, CommandData.Length - 1);
-			string identity = DeviceIdentityEncoding.GetString(identityBytes);
-			return identity;
+			return DeviceIdentityEncoding.GetString(identityBytes);
 		}
 		
 		private static Encoding GetDeviceIdentityEncoding(byte encodingByte)

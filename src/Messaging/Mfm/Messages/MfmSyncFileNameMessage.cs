@@ -63,8 +63,7 @@ namespace RallaRia.Core.Messaging.Mfm.Messages
 		{
 			var fileNameBytes = new byte[CommandData.Length - 1];
 			Array.Copy(CommandData, 1, fileNameBytes, 0, CommandData.Length - 1);
-			string fileName = FileNameEncoding.GetString(fileNameBytes);
-			return fileName;
+			return FileNameEncoding.GetString(fileNameBytes);
 		}
 		
 		private static Encoding GetFileNameEncoding(byte encodingByte)

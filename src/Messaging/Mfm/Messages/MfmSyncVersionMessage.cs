@@ -53,9 +53,9 @@ namespace RallaRia.Core.Messaging.Mfm.Messages
 		private static byte[] GetVersionCommandData(short major, short minor, short build)
 		{
 			var data = new List<byte>();
-			data.AddRange(ConverterUtil.ToBytes((short)major));
-			data.AddRange(ConverterUtil.ToBytes((short)minor));
-			data.AddRange(ConverterUtil.ToBytes((short)build));
+			data.AddRange(ConverterUtil.ToBytes(major));
+			data.AddRange(ConverterUtil.ToBytes(minor));
+			data.AddRange(ConverterUtil.ToBytes(build));
 			return data.ToArray();
 		}
 

@@ -22,7 +22,7 @@ namespace RallaRia.Core.Messaging.Mfm.Server.States
             if (File.Exists(context.SampleFiles[0]))
             {
                 var bytes = File.ReadAllBytes(context.SampleFiles[0]);
-                return new MfmSyncFileDataMessage(File.ReadAllBytes(context.SampleFiles[0]), bytes.Length);
+                return new MfmSyncFileDataMessage(bytes, bytes.Length);
             }
             this.Handler.CurrentState = new IdleState(this.Handler, this.Logger);
             return new MfmSyncMessage(MfmSyncCommandType.Offline);
