@@ -12,9 +12,9 @@ namespace RallaRia.Core.Network
     /// handle the connect including any data exchange. Meanwhile, the server
     /// can accept other incoming connect requests. Note that this server
     /// stores the client connection data in memory.
-    /// Step 1. StartServer();
+    /// Step 1. Start()
     /// Step 2. Do Work
-    /// Step 3. ShutdownServer()
+    /// Step 3. Stop()
     /// </summary>
     public class TcpServer
     {

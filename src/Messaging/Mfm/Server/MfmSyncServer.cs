@@ -47,7 +47,7 @@ namespace RallaRia.Core.Messaging.Mfm.Server
 
         public static MfmSyncServer CreateUploadServer(FileReceivedDelegate fileReceived)
         {
-            return CreateUploadServer(fileReceived, 9002, null);
+            return CreateUploadServer(fileReceived, MfmSyncClient.MfmServerUploadPort, null);
         }
 
         public static MfmSyncServer CreateUploadServer(FileReceivedDelegate fileReceived, int port, System.Action<string> logger)
@@ -57,7 +57,7 @@ namespace RallaRia.Core.Messaging.Mfm.Server
 
         public static MfmSyncServer CreateDownloadServer()
         {
-            return CreateDownloadServer(9003, null);
+            return CreateDownloadServer(MfmSyncClient.MfmServerDownloadPort, null);
         }
 
         public static MfmSyncServer CreateDownloadServer(int port, System.Action<string> logger)
