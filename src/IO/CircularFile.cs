@@ -429,7 +429,7 @@ namespace RallaRia.Core.IO
             // open the file in shared, read mode; we do this
             // because the same file may be opened multiple times
             // NOTE:  In case some other process has the file
-            return File.Open(filePath, FileMode.Open, access, FileShare.ReadWrite); // stream owns it returns
+            return File.Open(filePath, FileMode.Open, access, FileShare.ReadWrite);
         }
 
         /// <summary>
